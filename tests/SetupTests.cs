@@ -36,6 +36,7 @@ namespace TT.Tests
 		{
 			_server.Kill();
 			_server.WaitForExit();
+			File.Delete(RecordFile);
 		}
 	}
 
@@ -185,10 +186,11 @@ namespace TT.Tests
 		public void RemoteServerCopiesThroughTemporaryShare()
 		{
 			Directory.CreateDirectory(_target);
-			Assert.Equal(0, Run("INSTALL_OPTION=WEB", "IIS_SERVER=REMOTEIIS"));
+			// LOG_FILE given as an argument overrides setup.ini's.
+			Assert.Equal(0, Run("INSTALL_OPTION=WEB", "IIS_SERVER=REMOTEIIS", "LOG_FILE=remote.log"));
 			Assert.True(File.Exists(Path.Combine(_target, "TTWebVBVS", "TimeEntry.aspx")));
 			Assert.True(File.Exists(Path.Combine(_target, "TTMobileVBVS", "TimeSheet.aspx")));
-			Assert.Contains(@" to \\REMOTEIIS\TT_", File.ReadAllText(Path.Combine(_dir, "setup.log")));
+			Assert.Contains(@" to \\REMOTEIIS\TT_", File.ReadAllText(Path.Combine(_dir, "remote.log")));
 			AssertNoShareLeft();
 			Assert.Null(WebConfig("TTWebVBVS").SelectSingleNode("/configuration/system.web/pages"));
 			Assert.True(File.Exists(Path.Combine(_dir, "adsi", "IIS", "REMOTEIIS", "W3SVC", "1", "ROOT", "TTWeb", "entry.ini")));
