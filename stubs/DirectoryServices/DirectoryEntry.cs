@@ -76,8 +76,9 @@ namespace System.DirectoryServices
 					throw new COMException("The device or directory does not exist: " + target);
 				Directory.CreateSymbolicLink(ShareLink(), System.IO.Path.GetFullPath(target));
 			}
-			Directory.CreateDirectory(Folder(false));
-			using (StreamWriter writer = new StreamWriter(System.IO.Path.Combine(Folder(false), _entryFileName)))
+			string folder = Folder(false);
+			Directory.CreateDirectory(folder);
+			using (StreamWriter writer = new StreamWriter(System.IO.Path.Combine(folder, _entryFileName)))
 			{
 				foreach (string name in Properties.Names)
 					foreach (object value in Properties[name])
