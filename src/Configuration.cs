@@ -127,6 +127,8 @@ namespace TT
 			catch (Exception e)
 			{
 				Utils.Log(e);
+				// Config never runs after a failed Init, so the share it would remove is removed here.
+				if (Utils.shareCreated == true) Utils.DeleteShare(_variables[IIS_SERVER], _tempShareName);
 				throw e;
 			}
 		}
@@ -326,7 +328,7 @@ namespace TT
 				}
 
 				// overide initial values if there are user inputs.
-				re = new Regex(@"^([.a-zA-Z_]+)=(.*)$");
+				re = new Regex(@"^([.a-zA-Z_0-9]+)=(.*)$");
                 for (int i = 0; i < argv.Length; i++)
 				{
 					Match m = re.Match(argv[i]);
@@ -684,7 +686,7 @@ namespace TT
 
 			string canocalConString = "~~##TTConString##~~";			
 			string canocalImpersonation = "~~##TTImpersonation##~~";			
-			string canocalImpersonationValue = @"add key=""ConnectionString"" value=""" + conString + @"""";
+			string canocalImpersonationValue = @"add key=""ConnectionString"" value=""" + System.Security.SecurityElement.Escape(conString) + @"""";
 			string aspNetCredentials = @"identity impersonate=""true"" userName=""{0}"" password=""{1}""";
 			string canocalValidateReq = "~~##TTValidateReq##~~";
 			string canocalCodeLang = "~~##TTCodeLang##~~";
@@ -702,7 +704,7 @@ namespace TT
 				if (id == null || id == String.Empty)
 					aspNetCredentials = @"identity impersonate=""false""";
 				else
-					aspNetCredentials = String.Format(aspNetCredentials, id, pwd);
+					aspNetCredentials = String.Format(aspNetCredentials, System.Security.SecurityElement.Escape(id), System.Security.SecurityElement.Escape(pwd));
 
 				UpdateFile(Path.Combine(websourcepath, "Web.config"), canocalImpersonation, aspNetCredentials);
 

@@ -146,15 +146,17 @@ namespace TT.Tests
 		[Fact]
 		public void WebWritesWebConfigAndMakesVirtualDirectories()
 		{
-			Assert.Equal(0, Run("INSTALL_OPTION=WEB", @"ASP_IMPERSONATE_ID=DOMAIN\tt", "ASP_IMPERSONATE_PWD=idpwd"));
+			// Passwords with a quote or an ampersand are written as they were given.
+			Assert.Equal(0, Run("INSTALL_OPTION=WEB", @"ASP_IMPERSONATE_ID=DOMAIN\tt", "ASP_IMPERSONATE_PWD=id&pwd", "DB_OWNER_PWD=tt\"p&wd"));
 			foreach (string app in new string[] { "TTWebVBVS", "TTMobileVBVS" })
 			{
 				XmlDocument config = WebConfig(app);
-				Assert.Equal("Data Source=localhost," + _sql.Port + ";User Id=ttuser;Password=ttpwd;Initial Catalog=TTdb;",
+				Assert.Equal("Data Source=localhost," + _sql.Port + ";User Id=ttuser;Password=tt\"p&wd;Initial Catalog=TTdb;",
 					config.SelectSingleNode("/configuration/appSettings/add[@key='ConnectionString']/@value").Value);
 				XmlNode identity = config.SelectSingleNode("/configuration/system.web/identity");
 				Assert.Equal("true", identity.Attributes["impersonate"].Value);
 				Assert.Equal(@"DOMAIN\tt", identity.Attributes["userName"].Value);
+				Assert.Equal("id&pwd", identity.Attributes["password"].Value);
 				Assert.Equal("true", config.SelectSingleNode("/configuration/system.web/pages/@validateRequest").Value);
 				Assert.Null(config.SelectSingleNode("/configuration/system.web/compilation/@defaultLanguage"));
 			}
