@@ -144,7 +144,7 @@ namespace TT
 					|| inputs[MOBILEFILESDIR] == String.Empty
 					|| inputs[TARGETDIR] == String.Empty 
 					|| inputs[IIS_SERVER] == string.Empty)
-            		throw new ApplicationException(String.Format("Must specify WEB_FILES_DIR, MOBILE_FILES_DIR, TARGET_DIR, and IIS_SERVER for INSTALL_OPTION=COPY_ONLY/WEB/FULL"));
+            		throw new ApplicationException("Must specify WEB_FILES_DIR, MOBILE_FILES_DIR, TARGET_DIR, and IIS_SERVER for INSTALL_OPTION=COPY_ONLY/WEB/FULL");
                 
 				if (File.Exists(Path.Combine(inputs[WEBFILESDIR],"TimeEntry.aspx")) == false)
 					throw new ApplicationException("Please make sure " + inputs[WEBFILESDIR] +
@@ -194,7 +194,7 @@ namespace TT
 					|| inputs[DB_SERVER] == string.Empty
 					|| inputs[DB_NAME] == string.Empty
 					|| inputs[DB_OWNER_LOGIN] == string.Empty)
-            		throw new ApplicationException(String.Format("Must specify WEB_FILES_DIR, MOBILE_FILES_DIR, TARGET_DIR, IIS_SERVER, WEB_SITE, WEB_VDIR, MOBILE_VDIR, DB_CONNECTION, DB_SERVER, DB_NAME, and DB_OWNER_LOGIN for INSTALL_OPTION=WEB/FULL"));
+            		throw new ApplicationException("Must specify WEB_FILES_DIR, MOBILE_FILES_DIR, TARGET_DIR, IIS_SERVER, WEB_SITE, WEB_VDIR, MOBILE_VDIR, DB_CONNECTION, DB_SERVER, DB_NAME, and DB_OWNER_LOGIN for INSTALL_OPTION=WEB/FULL");
 
 				ValidateCopyOnly(inputs);
 
@@ -228,7 +228,7 @@ namespace TT
 					|| inputs[DB_OWNER_PWD] == string.Empty
 					|| inputs[SQL_ADMIN_USER] == string.Empty
 					)
-					throw new ApplicationException(String.Format("Must specify DB_FILES_DIR, DB_SERVER, DB_NAME, DB_OWNER_LOGIN, DB_OWNER_PWD, SQL_ADMIN_USER, ENABLE_SQL_JOB for INSTALL_OPTION=DB/FULL"));
+					throw new ApplicationException("Must specify DB_FILES_DIR, DB_SERVER, DB_NAME, DB_OWNER_LOGIN, DB_OWNER_PWD, SQL_ADMIN_USER, ENABLE_SQL_JOB for INSTALL_OPTION=DB/FULL");
 
 
 				if (File.Exists(Path.Combine(inputs[DBFILESDIR],"CreateDB.sql")) == false)
@@ -328,7 +328,6 @@ namespace TT
 				}
 
 				// overide initial values if there are user inputs.
-				re = new Regex(@"^([.a-zA-Z_0-9]+)=(.*)$");
                 for (int i = 0; i < argv.Length; i++)
 				{
 					Match m = re.Match(argv[i]);
@@ -520,13 +519,11 @@ namespace TT
 				using (StreamReader sr = new StreamReader(filename))
 				{
 					wholeFile = sr.ReadToEnd();
-					sr.Close();					
 				}
 
 				// The file is rewritten only when the token is present, so a missing token leaves
 				// the file unchanged without raising an error.
-				int searchIndex = wholeFile.IndexOf(oldValue);
-				if (searchIndex != -1)
+				if (wholeFile.IndexOf(oldValue) != -1)
 				{
 					wholeFile = wholeFile.Replace(oldValue, newValue);
 					// FileMode.Create truncates the file, so a shorter replacement leaves no old
@@ -571,7 +568,7 @@ namespace TT
 				CopyFilesAndCreateDirs(webFilesSourcePath, miscPath, copyTarget);
 
 				//Modify web.config file
-				UpdateWebConfig(copyTarget, miscPath, webDBString, _variables[ASP_IMPERSONATE_ID].ToString(), _variables[ASP_IMPERSONATE_PWD]);
+				UpdateWebConfig(copyTarget, miscPath, webDBString, _variables[ASP_IMPERSONATE_ID], _variables[ASP_IMPERSONATE_PWD]);
 
 				//Create Virtual Directory
 				Utils.Log(string.Format("Creating Virtual Directory: {0}, on {1}", vdir, iisServer));
@@ -585,9 +582,6 @@ namespace TT
 			{				
 				Utils.Log(e);
 				throw e;
-			}
-			finally
-			{
 			}
 		}
 
@@ -662,9 +656,9 @@ namespace TT
 				ManagementPath.DefaultPath = new ManagementPath(string.Format("\\\\{0}\\root\\NetFrameworkV1", machine)); 
 
 				ManagementClass mgtclass = new ManagementClass("appsettings");
-				string fileUrl = String.Format("file://" + Utils.FixPath(webConfig));
+				string fileUrl = "file://" + Utils.FixPath(webConfig);
 				ManagementObject instance = mgtclass.CreateInstance();
-				instance["Directive"] = (int) 0;
+				instance["Directive"] = 0;
 				instance["key"] = "ConnectionString";
 				instance["Selector"] = fileUrl;
 				instance["value"] = webDBString;
@@ -676,8 +670,6 @@ namespace TT
 				Utils.Log(e);
 				throw e;
 			}
-
-			return;
 		}
 
 		private void UpdateWebConfig(string websourcepath, string miscpath, string conString, string id, string pwd)
@@ -714,7 +706,7 @@ namespace TT
 				// an empty validateRequest setting instead of failing setup.
 				try
 				{
-					Utils.VerifyNETFramework(_variables[IIS_SERVER].ToString(), version1_1);
+					Utils.VerifyNETFramework(_variables[IIS_SERVER], version1_1);
 					UpdateFile(Path.Combine(websourcepath, "Web.config"), canocalValidateReq, "<pages validateRequest=\"true\" />");
 				}
 				catch 
