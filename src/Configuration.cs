@@ -672,24 +672,24 @@ namespace TT
 			}
 		}
 
-		private void UpdateWebConfig(string websourcepath, string miscpath, string conString, string id, string pwd)
+		private void UpdateWebConfig(string copyTarget, string miscpath, string conString, string id, string pwd)
 		{
 			Utils.Log("Updating web.config...");
 
-			string canocalConString = "~~##TTConString##~~";			
-			string canocalImpersonation = "~~##TTImpersonation##~~";			
-			string canocalImpersonationValue = @"add key=""ConnectionString"" value=""" + System.Security.SecurityElement.Escape(conString) + @"""";
+			string conStringToken = "~~##TTConString##~~";			
+			string impersonationToken = "~~##TTImpersonation##~~";			
+			string conStringSetting = @"add key=""ConnectionString"" value=""" + System.Security.SecurityElement.Escape(conString) + @"""";
 			string aspNetCredentials = @"identity impersonate=""true"" userName=""{0}"" password=""{1}""";
-			string canocalValidateReq = "~~##TTValidateReq##~~";
-			string canocalCodeLang = "~~##TTCodeLang##~~";
+			string validateReqToken = "~~##TTValidateReq##~~";
+			string codeLangToken = "~~##TTCodeLang##~~";
 
 			try
 			{
 				// The template overwrites any Web.config copied from the source files, and every
 				// token below is then filled in on the copy in the target.
-				File.Copy(Path.Combine(miscpath, this._dummywebconfig), Path.Combine(websourcepath, "Web.config"), true);
+				File.Copy(Path.Combine(miscpath, this._dummywebconfig), Path.Combine(copyTarget, "Web.config"), true);
 
-                UpdateFile(Path.Combine(websourcepath, "Web.config"), canocalConString, canocalImpersonationValue);
+                UpdateFile(Path.Combine(copyTarget, "Web.config"), conStringToken, conStringSetting);
 				
 				// With no impersonation ID, impersonation is turned off and the password is
 				// ignored.
@@ -698,7 +698,7 @@ namespace TT
 				else
 					aspNetCredentials = String.Format(aspNetCredentials, System.Security.SecurityElement.Escape(id), System.Security.SecurityElement.Escape(pwd));
 
-				UpdateFile(Path.Combine(websourcepath, "Web.config"), canocalImpersonation, aspNetCredentials);
+				UpdateFile(Path.Combine(copyTarget, "Web.config"), impersonationToken, aspNetCredentials);
 
 				// validateRequest feature does not work with Version 1.0
 				Version version1_1 = new Version(1 , 1, 4322);
@@ -707,19 +707,19 @@ namespace TT
 				try
 				{
 					Utils.VerifyNETFramework(_variables[IIS_SERVER], version1_1);
-					UpdateFile(Path.Combine(websourcepath, "Web.config"), canocalValidateReq, "<pages validateRequest=\"true\" />");
+					UpdateFile(Path.Combine(copyTarget, "Web.config"), validateReqToken, "<pages validateRequest=\"true\" />");
 				}
 				catch 
 				{
-					UpdateFile(Path.Combine(websourcepath, "Web.config"), canocalValidateReq, "");					
+					UpdateFile(Path.Combine(copyTarget, "Web.config"), validateReqToken, "");					
 				}
 
 				// This is an exact, case-sensitive comparison. Any other Application_Code value
 				// leaves the default language unset.
 				if (_variables[APP_CODE] == "JSharp")
-					UpdateFile(Path.Combine(websourcepath, "Web.config"), canocalCodeLang, "defaultLanguage=\"VJ#\"");					
+					UpdateFile(Path.Combine(copyTarget, "Web.config"), codeLangToken, "defaultLanguage=\"VJ#\"");					
 				else
-					UpdateFile(Path.Combine(websourcepath, "Web.config"), canocalCodeLang, "");
+					UpdateFile(Path.Combine(copyTarget, "Web.config"), codeLangToken, "");
 
 			}
 			catch (Exception e)
