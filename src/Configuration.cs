@@ -588,9 +588,9 @@ namespace TT
 		private void EncryptConnectionString(string sqlCon, string registryPath, string machineName, string localExePath)
 		{
 			Utils.Log("Encrypting Connection String ...");
-			string enrcySqlExecutable = Path.Combine(localExePath, "aspnet_setreg.exe");
+			string setregExecutable = Path.Combine(localExePath, "aspnet_setreg.exe");
 
-			string execute = enrcySqlExecutable + " -k:\"" + registryPath + "\" -c:\"" + sqlCon + "\"";
+			string execute = setregExecutable + " -k:\"" + registryPath + "\" -c:\"" + sqlCon + "\"";
 
 			try
 			{
@@ -606,10 +606,10 @@ namespace TT
 		private void GrantASPNETConnString(string machineName, string registryPath, string localExePath)
 		{
 			Utils.Log(@"Executing subinacl.exe ...");
-			string enrcySqlExecutable = Path.Combine(localExePath, "subinacl.exe");
+			string subinaclExecutable = Path.Combine(localExePath, "subinacl.exe");
 
-			String execute = enrcySqlExecutable + " /noverbose /subkeyreg \"" + registryPath + "\" /grant=ASPNET=R";
-            String networkServiceRights = enrcySqlExecutable + " /noverbose /subkeyreg \"" + registryPath + @""" /grant=""NETWORK SERVICE""=R";
+			String execute = subinaclExecutable + " /noverbose /subkeyreg \"" + registryPath + "\" /grant=ASPNET=R";
+            String networkServiceRights = subinaclExecutable + " /noverbose /subkeyreg \"" + registryPath + @""" /grant=""NETWORK SERVICE""=R";
 			try
 			{
 
@@ -640,8 +640,8 @@ namespace TT
 
 		private void ConfigureAspx(string machine, string website, string vdir, string webDBString)
 		{
-			ManagementObject MgtObj = Utils.LocateWebsite(machine, website, vdir);
-			String path = (string)MgtObj.Properties["Path"].Value;
+			ManagementObject vdirSetting = Utils.LocateWebsite(machine, website, vdir);
+			String path = (string)vdirSetting.Properties["Path"].Value;
 			string webConfig = Path.Combine(path, "web.config");
 
 			PutOptions putOp = new PutOptions();
