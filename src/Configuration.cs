@@ -39,7 +39,7 @@ namespace TT
 		private string		_registrykeyLocation	= @"SOFTWARE\Microsoft\ASP.NET\StarterKits\TT_VBVS";
 		private string		_webAppName				= "TTWebVBVS";
 		private string		_mobileAppName			= "TTMobileVBVS";
-		private string		_dummywebconfig			= "webcopy.config";
+		private string		_webConfigTemplate			= "webcopy.config";
 
 		private string _machineName;
 		private NameValueCollection _variables;
@@ -376,8 +376,8 @@ namespace TT
 
 		public void Config(NameValueCollection cmdArgs)
 		{
-			string mobileTargetPath = Path.Combine(_copyTargetDir, _mobileAppName);
-			string webTargetPath = Path.Combine(_copyTargetDir, _webAppName);
+			string mobileCopyTarget = Path.Combine(_copyTargetDir, _mobileAppName);
+			string webCopyTarget = Path.Combine(_copyTargetDir, _webAppName);
 			try
 			{
 				switch(cmdArgs[INSTALL_OPTION].ToLower())
@@ -385,10 +385,10 @@ namespace TT
 					case "web":
 						// UpdateWebConfig takes its template name from this field, so it must be
 						// set before each InstallWebComponents call.
-						this._dummywebconfig = "webcopy.config"; 
-						InstallWebComponents(cmdArgs[WEBFILESDIR], webTargetPath, _webdir, cmdArgs[IIS_SERVER], cmdArgs[WEBSITE], cmdArgs[WEB_VDIR], "default.aspx", _webConnectionString);
-						this._dummywebconfig = "mobilecopy.config";
-						InstallWebComponents(cmdArgs[MOBILEFILESDIR], mobileTargetPath, _mobiledir, cmdArgs[IIS_SERVER], cmdArgs[WEBSITE], cmdArgs[MOBILE_VDIR], "SignIn.aspx", _webConnectionString);
+						this._webConfigTemplate = "webcopy.config"; 
+						InstallWebComponents(cmdArgs[WEBFILESDIR], webCopyTarget, _webdir, cmdArgs[IIS_SERVER], cmdArgs[WEBSITE], cmdArgs[WEB_VDIR], "default.aspx", _webConnectionString);
+						this._webConfigTemplate = "mobilecopy.config";
+						InstallWebComponents(cmdArgs[MOBILEFILESDIR], mobileCopyTarget, _mobiledir, cmdArgs[IIS_SERVER], cmdArgs[WEBSITE], cmdArgs[MOBILE_VDIR], "SignIn.aspx", _webConnectionString);
 						break;
 					
 					case "db":
@@ -396,16 +396,16 @@ namespace TT
 						break;
 
 					case "full":
-						this._dummywebconfig = "webcopy.config";
-						InstallWebComponents(cmdArgs[WEBFILESDIR], webTargetPath, _webdir, cmdArgs[IIS_SERVER], cmdArgs[WEBSITE], cmdArgs[WEB_VDIR], "default.aspx", _webConnectionString);
-						this._dummywebconfig = "mobilecopy.config";
-						InstallWebComponents(cmdArgs[MOBILEFILESDIR], mobileTargetPath, _mobiledir, cmdArgs[IIS_SERVER], cmdArgs[WEBSITE], cmdArgs[MOBILE_VDIR], "SignIn.aspx", _webConnectionString);
+						this._webConfigTemplate = "webcopy.config";
+						InstallWebComponents(cmdArgs[WEBFILESDIR], webCopyTarget, _webdir, cmdArgs[IIS_SERVER], cmdArgs[WEBSITE], cmdArgs[WEB_VDIR], "default.aspx", _webConnectionString);
+						this._webConfigTemplate = "mobilecopy.config";
+						InstallWebComponents(cmdArgs[MOBILEFILESDIR], mobileCopyTarget, _mobiledir, cmdArgs[IIS_SERVER], cmdArgs[WEBSITE], cmdArgs[MOBILE_VDIR], "SignIn.aspx", _webConnectionString);
 						InstallDBComponents(cmdArgs[DBFILESDIR], cmdArgs[DB_SERVER], cmdArgs[DB_NAME], cmdArgs[SQL_ADMIN_USER], cmdArgs[SQL_ADMIN_PWD], cmdArgs[DB_OWNER_LOGIN], cmdArgs[DB_OWNER_PWD]);
 						break;
 
 					case "copy_only":
-						CopyOnly(cmdArgs[WEBFILESDIR], webTargetPath);
-						CopyOnly(cmdArgs[MOBILEFILESDIR], mobileTargetPath);
+						CopyOnly(cmdArgs[WEBFILESDIR], webCopyTarget);
+						CopyOnly(cmdArgs[MOBILEFILESDIR], mobileCopyTarget);
 						break;
 
 					default:
@@ -445,7 +445,7 @@ namespace TT
 
 		private void InstallDBComponents(string dbFilesSourcePath,
 										 string dbServer,
-										 string dbInstance, 
+										 string dbName, 
 										 string saUser,
 										 string saPwd,
 										 string dbOwnerLogin,
@@ -467,7 +467,7 @@ namespace TT
 
 			try
 			{				
-				Utils.Log(string.Format("Start Installing Database: {0}.{1} ...", dbServer, dbInstance));
+				Utils.Log(string.Format("Start Installing Database: {0}.{1} ...", dbServer, dbName));
 				for (int i = 0; i < dbFiles.Length; i++)
 				{
 					// The GUID prefix gives each working copy its own name, so the token
@@ -478,7 +478,7 @@ namespace TT
 					string tempFile = Path.Combine(dbFilesSourcePath, dbtempFiles[i]);
 					File.Copy(sourceFile, tempFile, true);
 					
-					UpdateFile(tempFile, "~~##CMRCStarterKitDB##~~", dbInstance);
+					UpdateFile(tempFile, "~~##CMRCStarterKitDB##~~", dbName);
 					UpdateFile(tempFile, "~~##CMRCStarterKitUser##~~", dbOwnerLogin);
 					UpdateFile(tempFile, "~~##CMRCUserPWD##~~", dbOwnerPwd);				
 				}
@@ -687,7 +687,7 @@ namespace TT
 			{
 				// The template overwrites any Web.config copied from the source files, and every
 				// token below is then filled in on the copy in the target.
-				File.Copy(Path.Combine(miscpath, this._dummywebconfig), Path.Combine(copyTarget, "Web.config"), true);
+				File.Copy(Path.Combine(miscpath, this._webConfigTemplate), Path.Combine(copyTarget, "Web.config"), true);
 
                 UpdateFile(Path.Combine(copyTarget, "Web.config"), conStringToken, conStringSetting);
 				
